@@ -1,0 +1,17 @@
+using CyvaVio.EikonBus.Messages;
+
+namespace CyvaVio.EikonBus.Messages
+{
+    internal enum ControlMessageType
+    {
+        CmtUnknown,
+        CmtGetGatewayIdRequest,
+        CmtGetGatewayIdResponse,
+        CmtSubscribeGatewayRequest,
+        CmtSubscribeGatewayResponse,
+        CmtUnsubscribeGatewayRequest,
+        CmtUnsubscribeGatewayResponse,
+        CmtGetChannelsListRequest,
+        CmtGetChannelsListResponse
+    };
+}

@@ -1,0 +1,17 @@
+namespace CyvaVio.EikonBus.Messages
+{
+    using CyvaVio.EikonBus.Tools;
+
+    internal class GetGatewayIdRequest : ControlMessage
+    {
+        public GetGatewayIdRequest()
+            : base(ControlMessageType.CmtGetGatewayIdRequest)
+        {
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}\tGetGatewayIdRequest {{}}", base.ToString());
+        }
+    }
+}

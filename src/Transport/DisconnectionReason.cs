@@ -1,0 +1,25 @@
+using System.IO.Pipes;
+using System.Security.Principal;
+using CyvaVio.EikonBus.Messages;
+
+namespace CyvaVio.EikonBus.Transport
+{
+    /// <summary>
+    /// Reason while a pipe is closed.
+    /// </summary>
+    public enum DisconnectionReason
+    {
+        /// <summary>
+        /// User disconnected
+        /// </summary>
+        UserDisconnected,
+        /// <summary>
+        /// Other end was terminated
+        /// </summary>
+        RemoteClosed,
+        /// <summary>
+        /// User unhandled exception
+        /// </summary>
+        UnhandledUserException
+    }
+}

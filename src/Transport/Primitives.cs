@@ -1,0 +1,22 @@
+using System;
+
+namespace CyvaVio.EikonBus.Transport
+{
+    internal enum Type
+    {
+        CtNone,
+
+        CtRequest,
+
+        CtResponse,
+    }
+
+    internal enum Content
+    {
+        CcNone,
+
+        CcData,
+
+        CcControl
+    }
+}

@@ -1,0 +1,13 @@
+using CyvaVio.EikonBus.Transport;
+
+namespace CyvaVio.EikonBus.Transport
+{
+    internal enum Synchronicity
+    {
+        CsNone,
+
+        CsOneWayAsynchronousCall,
+
+        CsRequestResponseSynchronousCall
+    }
+}
