@@ -13,6 +13,16 @@ namespace CyvaVio.EikonBus
             : base(message)
         {
         }
+
+        public Exception(string message, System.Exception inner)
+            : base(message, inner)
+        {
+        }
+
+        protected Exception(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
     }
 
     [Serializable]
