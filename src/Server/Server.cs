@@ -92,9 +92,12 @@ namespace CyvaVio.EikonBus.Server
                 }
             }
             
-            foreach (var pipe in this.unsyncedPipes)
+            lock (this.subSync)
             {
-                pipe.Stop();
+                foreach (var pipe in this.unsyncedPipes)
+                {
+                    pipe.Stop();
+                }
             }
             foreach (var pipe in this.pipesByGatewayId)
             {
