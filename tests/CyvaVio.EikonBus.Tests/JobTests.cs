@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CyvaVio.EikonBus.Client;
 using CyvaVio.EikonBus.Transport;
@@ -77,11 +78,11 @@ namespace CyvaVio.EikonBus.Tests
             Assert.True(channel.Connect(Timeout));
 
             server.Stop();
-            Assert.True(Task.Run(() => { while (channel.IsServerAvailable) { } }).Wait(Timeout));
+            Assert.True(SpinWait.SpinUntil(() => !channel.IsServerAvailable, Timeout));
         }
 
         [Fact]
-        public void FindAServer()
+        public async Task FindAServer()
         {
             var channel = NewClient().OpenChannel(name, "any");
             Assert.False(channel.IsServerAvailable);
@@ -90,9 +91,10 @@ namespace CyvaVio.EikonBus.Tests
             Assert.True(watch.ElapsedMilliseconds >= 250);
 
             var waiting = Task.Run(() => channel.WaitForServerAvailability());
-            Assert.False(waiting.Wait(100));
+            Assert.NotSame(waiting, await Task.WhenAny(waiting, Task.Delay(100)));
             server.Start();
-            Assert.True(waiting.Wait(Timeout) && waiting.Result);
+            Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(Timeout)));
+            Assert.True(await waiting);
             Assert.True(channel.WaitForServerAvailability(0));
         }
 
