@@ -64,8 +64,8 @@ namespace System.IO.Pipes
         }
 
         /// <summary>
-        /// Writes the whole message at once, so that a read pending on the other side is never
-        /// held up and messages from several threads never mix.
+        /// Writes the whole message at once under a lock, apart from any read pending on this
+        /// pipe, so that messages written from several threads never mix.
         /// </summary>
         public IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
         {

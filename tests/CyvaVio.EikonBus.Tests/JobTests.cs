@@ -60,11 +60,11 @@ namespace CyvaVio.EikonBus.Tests
             return received;
         }
 
-        private static byte[] Next(BlockingCollection<byte[]> received)
+        private static T Next<T>(BlockingCollection<T> arrived)
         {
-            byte[] data;
-            Assert.True(received.TryTake(out data, Timeout), "no message arrived");
-            return data;
+            T item;
+            Assert.True(arrived.TryTake(out item, Timeout), "nothing arrived");
+            return item;
         }
 
         [Fact]
@@ -198,8 +198,7 @@ namespace CyvaVio.EikonBus.Tests
 
             Connected(NewClient(), "unheard", subscribe: false).PostMessage(new byte[] { 5, 6 });
 
-            BackdoorMessageEventArgs message;
-            Assert.True(seen.TryTake(out message, Timeout));
+            var message = Next(seen);
             Assert.Equal("unheard", message.ChannelName);
             Assert.Equal(new byte[] { 5, 6 }, message.Data);
         }
@@ -227,9 +226,7 @@ namespace CyvaVio.EikonBus.Tests
 
             server.Dispose();
 
-            DisconnectionReason reason;
-            Assert.True(reasons.TryTake(out reason, Timeout));
-            Assert.Equal(DisconnectionReason.RemoteClosed, reason);
+            Assert.Equal(DisconnectionReason.RemoteClosed, Next(reasons));
         }
 
         [Fact]
@@ -252,9 +249,7 @@ namespace CyvaVio.EikonBus.Tests
             var poster = Connected(NewClient(), "faulty", subscribe: false);
 
             poster.PostMessage(new byte[] { 1 });
-            System.Exception exception;
-            Assert.True(reported.TryTake(out exception, Timeout));
-            Assert.Same(fault, exception);
+            Assert.Same(fault, Next(reported));
 
             poster.PostMessage(new byte[] { 2 });
             Assert.Equal(new byte[] { 2 }, Next(received));
