@@ -1,10 +1,10 @@
 /*
- * Runs one named-pipe connection on its own thread. It connects if no stream was supplied, issues
- * asynchronous 4096-byte reads, and joins the chunks into whole pipe messages. Each message is
- * decoded into a Call and passed to MessageReceived. Run and ReadCallback coordinate through the
- * sync monitor: Run waits on it, and the callback appends bytes and pulses it. Stop clears
- * keepAlive and pulses the same monitor, so the loop ends, disposes the pipe and raises PipeClosed
- * with the recorded reason.
+ * Runs one named-pipe connection on its own thread. It connects if no connected stream was
+ * supplied, issues asynchronous 4096-byte reads, and joins the chunks into whole pipe messages.
+ * Each message is decoded into a Call and passed to MessageReceived. Run and ReadCallback
+ * coordinate through the sync monitor: Run waits on it, and the callback appends bytes and pulses
+ * it. Stop clears keepAlive and pulses the same monitor, so the loop ends, disposes the pipe and
+ * raises PipeClosed with the recorded reason.
  */
 namespace CyvaVio.EikonBus.Transport
 {
@@ -60,7 +60,7 @@ namespace CyvaVio.EikonBus.Transport
         private Action startupAction;
         /// <summary>
         /// Defaults to UserDisconnected and becomes RemoteClosed when a read or write hits an
-        /// IOException; it is reported in PipeClosed.
+        /// IOException or a pending read finds the pipe disconnected; it is reported in PipeClosed.
         /// </summary>
         private DisconnectionReason reason;
         private Thread thread;
@@ -71,7 +71,7 @@ namespace CyvaVio.EikonBus.Transport
         }
 
         /// <summary>
-        /// When a stream is passed in, Run uses it as is and skips connecting.
+        /// When a connected stream is passed in, Run uses it as is and skips connecting.
         /// </summary>
         public Pipe(string name, PipeStream pipe)
         {
@@ -147,6 +147,12 @@ namespace CyvaVio.EikonBus.Transport
                     Array.Clear(t.readBuffer, 0, ReadBufferSize);
                     t.WakeUp();
                 }
+                else if (t.keepAlive)
+                {
+                    // The remote end closed the pipe while the read was pending.
+                    t.reason = DisconnectionReason.RemoteClosed;
+                    t.Stop();
+                }
             }
         }
 
@@ -184,13 +190,14 @@ namespace CyvaVio.EikonBus.Transport
         /// <summary>
         /// Blocks the caller until Run has connected, set ReadMode, run onStartup and pulsed
         /// startupSync. Start holds startupSync until Wait releases it, so Run cannot pulse before
-        /// the caller is waiting.
+        /// the caller is waiting. A pipe started again after it stopped connects again.
         /// </summary>
         public void Start(Action onStartup = null)
         {
             lock (this.startupSync)
             {
                 this.reason = DisconnectionReason.UserDisconnected;
+                this.keepAlive = true;
                 this.startupAction = onStartup;
                 this.thread = new Thread(this.Run);
                 this.thread.Start();
@@ -249,7 +256,7 @@ namespace CyvaVio.EikonBus.Transport
         {
             // Connect with no timeout blocks this worker thread until the server pipe can be
             // opened.
-            if (this.pipe == null)
+            if (this.pipe == null || !this.pipe.IsConnected)
             {
                 // The pipe name is scoped by the logon id, as "<logon id>\<Name>" on the local
                 // machine.
@@ -376,9 +383,10 @@ namespace CyvaVio.EikonBus.Transport
                         }
                         catch (IOException ioe)
                         {
-                            // A read-loop IOException stops the loop but leaves reason unchanged.
+                            // A read-loop IOException means the remote end broke the pipe; it stops the loop.
                             Console.WriteLine("{0} thrown. Pipe {1}. Message: {2}", ioe.GetType(), this.id, ioe.Message);
                             Console.WriteLine(ioe.StackTrace);
+                            this.reason = DisconnectionReason.RemoteClosed;
                             this.keepAlive = false;
                         }
 
