@@ -53,9 +53,9 @@ namespace CyvaVio.EikonBus.Messages
                     break;
             }
 
-            if (ret != null)
+            if (ret != null && !ret.Deserialize(inputStream))
             {
-                ret.Deserialize(inputStream);
+                ret = null;
             }
 
             return ret;

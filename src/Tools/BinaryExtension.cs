@@ -11,8 +11,9 @@ namespace CyvaVio.EikonBus.Tools
     {
         public static void Write(this BinaryWriter bw, Message message)
         {
-            // Only data and control content are written; any other Content value writes no body.
-            switch (message.Content)
+            // Only data and control content are written; any other Content value, or no message,
+            // writes no body.
+            switch (message?.Content)
             {
                 case Content.CcData:
                     // An exact BackdoorMessage first gets its channel name written as a
