@@ -4,7 +4,8 @@
  * calls. It frames messages over Mono's own byte-mode named pipes: each Write is one message (a
  * four-byte length, then the bytes), a read returns at most the rest of the current message, and
  * IsMessageComplete is true once all of it has been read. A peer that has gone makes the read fail
- * with IOException. The PipeSecurity is taken and not used.
+ * with IOException. The PipeSecurity is taken and not used: the mode of the socket file, from the
+ * umask, decides who may connect.
  */
 extern alias SystemCore;
 

@@ -98,6 +98,8 @@ namespace CyvaVio.EikonBus.Server
                 {
                     pipe.Stop();
                 }
+                this.unsyncedPipes.Clear();
+                this.backdoorPipes.Clear();
             }
             foreach (var pipe in this.pipesByGatewayId)
             {
@@ -109,9 +111,7 @@ namespace CyvaVio.EikonBus.Server
             }
 
             this.pipesByGatewayId.Clear();
-            this.unsyncedPipes.Clear();
             this.outstandingPipes.Clear();
-            this.backdoorPipes.Clear();
             this.routingTable.Clear();
         }
 
@@ -158,7 +158,10 @@ namespace CyvaVio.EikonBus.Server
                     wrapper.PipeClosed += server.OnPipeClosed;
                     wrapper.Start(null);
 
-                    server.unsyncedPipes.Add(wrapper);
+                    lock (server.subSync)
+                    {
+                        server.unsyncedPipes.Add(wrapper);
+                    }
 
                     lock (server.sync)
                     {
@@ -181,7 +184,7 @@ namespace CyvaVio.EikonBus.Server
                 var fullName = string.Format(@"{0}\{1}", GetUserInformation.GetLogonId(), Name);
 
                 var ps = new PipeSecurity();
-                ps.AddAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
                 var wi = WindowsIdentity.GetCurrent();
 
                 if (wi != null)
@@ -224,9 +227,12 @@ namespace CyvaVio.EikonBus.Server
                             var backdoorCall = (Call)args.Call.Clone();
                             backdoorCall.Message = new BackdoorMessage() { ChannelName = args.Call.ChannelName, Data = ((DataMessage)args.Call.Message).Data};
                             backdoorCall.ChannelName = "|*";
-                            foreach (var backdoor in this.backdoorPipes)
+                            lock (this.subSync)
                             {
-                                backdoor.WriteCall(backdoorCall);
+                                foreach (var backdoor in this.backdoorPipes)
+                                {
+                                    backdoor.WriteCall(backdoorCall);
+                                }
                             }
                         }
 
@@ -270,6 +276,11 @@ namespace CyvaVio.EikonBus.Server
                 foreach (var route in this.routingTable)
                 {
                     route.Value.Remove(pipe);
+                }
+                foreach (var byGatewayId in this.pipesByGatewayId.Where(p => p.Value == pipe))
+                {
+                    Pipe closed;
+                    this.pipesByGatewayId.TryRemove(byGatewayId.Key, out closed);
                 }
             }
         }
@@ -369,7 +380,10 @@ namespace CyvaVio.EikonBus.Server
                         }
                     }
 
-                    var unsubscribeResponse = new UnsubscribeGatewayResponse();
+                    var unsubscribeResponse = new UnsubscribeGatewayResponse()
+                                                  {
+                                                      EventHandle = message.EventHandle //direct mapping
+                                                  };
                     this.PostControlMessage(sender, unsubscribeResponse);
 
                     break;
