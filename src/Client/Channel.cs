@@ -319,6 +319,7 @@ namespace CyvaVio.EikonBus.Client
         internal void ProcessCloseEvent(DisconnectionReason reason)
         {
             // ConnectionClosed
+            IsConnected = false;
             if (dispatcher != null)
             {
                 dispatcher.BeginInvoke((Action)(() =>

@@ -14,6 +14,11 @@ namespace CyvaVio.EikonBus.Client
 {
     internal class LocalGateway : IGateway
     {
+        /// <summary>
+        /// How long a subscription or a channels list waits for the server's answer.
+        /// </summary>
+        private const int ReplyTimeoutMs = 5000;
+
         private readonly object connectLock;
         private readonly object idWaitLock;
         private readonly object subscribeLock;
@@ -110,7 +115,10 @@ namespace CyvaVio.EikonBus.Client
                 PostControlMessage(
                     serverName,
                     new GetChannelsListRequest());
-                Monitor.Wait(getChannelsLock);
+                if (!Monitor.Wait(getChannelsLock, ReplyTimeoutMs))
+                {
+                    throw new GatewayException("The server did not answer the channels list request.");
+                }
                 return getChannelsResult;
             }
         }
@@ -173,10 +181,10 @@ namespace CyvaVio.EikonBus.Client
                     {
                         return syncResponses.TryRemove(callId, out response);
                     }
-                    object o;
-                    syncLocks.TryRemove(callId, out o);
                 }
             }
+            object o;
+            syncLocks.TryRemove(callId, out o);
             return false;
         }
 
@@ -213,7 +221,12 @@ namespace CyvaVio.EikonBus.Client
                     }
                     if (connected)
                     {
-                        foreach (Channel c in channels.Where(kvp => kvp.Key.Item1 == serverName).Select(kvp => kvp.Value).SelectMany(c => c))
+                        List<Channel> subscribed;
+                        lock (subscribeLock)
+                        {
+                            subscribed = channels.Where(kvp => kvp.Key.Item1 == serverName).Select(kvp => kvp.Value).SelectMany(c => c).ToList();
+                        }
+                        foreach (Channel c in subscribed)
                         {
                             SendSubscription(c);
                         }
@@ -221,6 +234,10 @@ namespace CyvaVio.EikonBus.Client
                     else
                     {
                         serverRefCounter.Remove(channel);
+                        if (serverRefCounter.Count == 0 && pipesFromServerName.TryRemove(serverName, out clientPipe))
+                        {
+                            clientPipe.Stop();
+                        }
                     }
                 }
                 else
@@ -291,7 +308,7 @@ namespace CyvaVio.EikonBus.Client
                     PostControlMessage(
                         channel.ServerName,
                         new SubscribeGatewayRequest { ChannelName = channel.ChannelName });
-                    Monitor.Wait(subscriptionWaitLock);
+                    Monitor.Wait(subscriptionWaitLock, ReplyTimeoutMs);
                 }
             }
         }
@@ -340,7 +357,7 @@ namespace CyvaVio.EikonBus.Client
             lock (connectLock)
             {
                 Pipe pipeClient = (Pipe)sender;
-                if (pipesFromServerName.TryRemove(pipeClient.Name, out pipeClient))
+                if (((ICollection<KeyValuePair<string, Pipe>>)pipesFromServerName).Remove(new KeyValuePair<string, Pipe>(pipeClient.Name, pipeClient)))
                 {
                     lock (subscribeLock)
                     {
@@ -417,7 +434,7 @@ namespace CyvaVio.EikonBus.Client
                 case ControlMessageType.CmtGetGatewayIdResponse:
                     lock (idWaitLock)
                     {
-                        gatewayIdFromServerName.GetOrAdd(pipe.Name, ((GetGatewayIdResponse)message).GatewayId);
+                        gatewayIdFromServerName[pipe.Name] = ((GetGatewayIdResponse)message).GatewayId;
                         Monitor.Pulse(idWaitLock);
                     }
                     break;

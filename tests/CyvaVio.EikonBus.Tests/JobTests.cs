@@ -115,6 +115,37 @@ namespace CyvaVio.EikonBus.Tests
 
             second.Dispose();
             Assert.False(second.IsConnected || second.IsSubscribed);
+
+            // The pipe that a disconnection closes never takes away the one that the next Connect opens.
+            var closed = 0;
+            first.ChannelDisconnected += (sender, args) => closed++;
+            var again = Received(first);
+            first.Subscribe();
+            for (var i = 0; i < 10; i++)
+            {
+                Assert.True(first.Connect(Timeout));
+                first.Disconnect();
+            }
+            Assert.True(first.Connect(Timeout));
+            first.PostMessage(new byte[] { 2 });
+            Assert.Equal(new byte[] { 2 }, Next(again));
+            Assert.Equal(0, closed);
+        }
+
+        [Fact]
+        public void PipeStartedAgainAfterItStoppedConnectsAgain()
+        {
+            server.Start();
+            var pipe = new Pipe(name);
+            var closed = new BlockingCollection<DisconnectionReason>();
+            pipe.PipeClosed += (sender, args) => closed.Add(args.Reason);
+            pipe.Start();
+            pipe.Stop();
+            Assert.Equal(DisconnectionReason.UserDisconnected, Next(closed));
+
+            pipe.Start();
+            Assert.True(pipe.IsRunning && pipe.Connected);
+            pipe.Stop();
         }
 
         [Fact]
@@ -204,7 +235,7 @@ namespace CyvaVio.EikonBus.Tests
         }
 
         [Fact]
-        public void BackdoorListsTheRoutedChannels()
+        public async Task BackdoorListsTheRoutedChannels()
         {
             server.Start();
             var client = NewClient();
@@ -214,6 +245,11 @@ namespace CyvaVio.EikonBus.Tests
             Assert.True(backdoor.Connect(Timeout));
 
             Assert.Equal(new[] { "alpha", "beta" }, backdoor.GetChannelsList().OrderBy(c => c));
+
+            // With no pipe to the server, no answer comes, and the request gives up.
+            var unanswered = Task.Run(() => new LocalGateway().GetChannelsList(name));
+            Assert.Same(unanswered, await Task.WhenAny(unanswered, Task.Delay(Timeout)));
+            await Assert.ThrowsAsync<Client.GatewayException>(() => unanswered);
         }
 
         [Fact]
@@ -227,6 +263,19 @@ namespace CyvaVio.EikonBus.Tests
             server.Dispose();
 
             Assert.Equal(DisconnectionReason.RemoteClosed, Next(reasons));
+            Assert.False(channel.IsConnected);
+
+            // Connecting again reaches the server that started again, and a reply finds the new gateway id.
+            channel.SyncMessage += (sender, args) =>
+            {
+                args.Response = args.Data;
+                args.Handled = true;
+            };
+            server.Start();
+            Assert.True(channel.Connect(Timeout));
+            byte[] response;
+            Assert.True(channel.SendMessage(new byte[] { 9 }, out response, Timeout));
+            Assert.Equal(new byte[] { 9 }, response);
         }
 
         [Fact]
