@@ -233,11 +233,7 @@ namespace CyvaVio.EikonBus.Client
                     }
                     else
                     {
-                        serverRefCounter.Remove(channel);
-                        if (serverRefCounter.Count == 0 && pipesFromServerName.TryRemove(serverName, out clientPipe))
-                        {
-                            clientPipe.Stop();
-                        }
+                        Disconnect(channel);
                     }
                 }
                 else

@@ -184,8 +184,8 @@ namespace CyvaVio.EikonBus.Server
                 var fullName = string.Format(@"{0}\{1}", GetUserInformation.GetLogonId(), Name);
 
                 var ps = new PipeSecurity();
-                ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
                 var wi = WindowsIdentity.GetCurrent();
+                ps.AddAccessRule(new PipeAccessRule(wi.User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                 if (wi != null)
                 {
