@@ -335,12 +335,12 @@ namespace CyvaVio.EikonBus.Transport
 
                             this.readStream.Seek(0, SeekOrigin.Begin);
 
-                            var protoCall = new Call { ServerName = this.Name };
+                            var receivedCall = new Call { ServerName = this.Name };
                             var success = true;
 
                             try
                             {
-                                success = protoCall.Deserialize(this.readStream);
+                                success = receivedCall.Deserialize(this.readStream);
                             }
                             catch (IOException ioe)
                             {
@@ -356,8 +356,8 @@ namespace CyvaVio.EikonBus.Transport
                             this.readStream.SetLength(0);
 
                             // Notify attached observers
-                            var call = this.MessageReceived;
-                            if (success && call != null)
+                            var handler = this.MessageReceived;
+                            if (success && handler != null)
                             {
                                 // sync is released while handlers run so other threads calling
                                 // Stop are not held up. It is taken back before the loop touches
@@ -365,14 +365,14 @@ namespace CyvaVio.EikonBus.Transport
                                 Monitor.Exit(this.sync);
                                 try
                                 {
-                                    call(this, new MessageReceivedEventArgs { Call = protoCall });
+                                    handler(this, new MessageReceivedEventArgs { Call = receivedCall });
                                 }
-                                catch (System.Exception utilisateur)
+                                catch (System.Exception userException)
                                 {
-                                    var unhandledCall = this.UnhandledException;
-                                    if (unhandledCall != null)
+                                    var unhandledHandler = this.UnhandledException;
+                                    if (unhandledHandler != null)
                                     {
-                                        unhandledCall(this, new UnhandledExceptionEventArgs { Exception = utilisateur });
+                                        unhandledHandler(this, new UnhandledExceptionEventArgs { Exception = userException });
                                     }
                                 }
                                 // The user consumer is done with the bytes we provided and we can now use the class again.
@@ -398,10 +398,10 @@ namespace CyvaVio.EikonBus.Transport
                 this.IsRunning = false;
                 this.pipe.Close();
                 this.pipe.Dispose();
-                var closedCall = this.PipeClosed;
-                if (closedCall != null)
+                var closedHandler = this.PipeClosed;
+                if (closedHandler != null)
                 {
-                    closedCall(this, new PipeClosedEventArgs { Reason = this.reason });
+                    closedHandler(this, new PipeClosedEventArgs { Reason = this.reason });
                 }
             }
         }
