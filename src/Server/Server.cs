@@ -319,7 +319,7 @@ namespace CyvaVio.EikonBus.Server
             switch (message.MessageType)
             {
                 case ControlMessageType.CmtGetGatewayIdRequest:
-                    var resposne = new GetGatewayIdResponse()
+                    var gatewayIdResponse = new GetGatewayIdResponse()
                     {
                         GatewayId = Interlocked.Increment(ref this.gatewayIdGenerator), //atomic
                         EventHandle = message.EventHandle //direct mapping
@@ -329,8 +329,8 @@ namespace CyvaVio.EikonBus.Server
                     {
                         this.unsyncedPipes.Remove(sender); //promote the pipe out of the collection of unsynced pipes
                     }
-                    this.pipesByGatewayId.TryAdd(resposne.GatewayId, sender);
-                    this.PostControlMessage(sender, resposne);
+                    this.pipesByGatewayId.TryAdd(gatewayIdResponse.GatewayId, sender);
+                    this.PostControlMessage(sender, gatewayIdResponse);
                     break;
 
                 case ControlMessageType.CmtSubscribeGatewayRequest:
