@@ -338,9 +338,9 @@ namespace CyvaVio.EikonBus.Client
             Pipe pipeClient = (Pipe)sender;
             lock (subscribeLock)
             {
-                foreach (List<Channel> channels2 in (from kvp in channels where kvp.Key.Item1 == pipeClient.Name select kvp.Value))
+                foreach (List<Channel> serverChannels in (from kvp in channels where kvp.Key.Item1 == pipeClient.Name select kvp.Value))
                 {
-                    foreach (Channel ch in channels2)
+                    foreach (Channel ch in serverChannels)
                     {
                         ch.ProcessUnhandledExceptionEvent(args);
                     }
@@ -357,9 +357,9 @@ namespace CyvaVio.EikonBus.Client
                 {
                     lock (subscribeLock)
                     {
-                        foreach (List<Channel> channels2 in (from kvp in cnxRefCountPerServer where kvp.Key == pipeClient.Name select kvp.Value))
+                        foreach (List<Channel> serverChannels in (from kvp in cnxRefCountPerServer where kvp.Key == pipeClient.Name select kvp.Value))
                         {
-                            foreach (Channel ch in channels2)
+                            foreach (Channel ch in serverChannels)
                             {
                                 ch.ProcessCloseEvent(pipeClosedEventArgs.Reason);
                             }
@@ -371,14 +371,12 @@ namespace CyvaVio.EikonBus.Client
 
         private void OnMessageReceived(object sender, Pipe.MessageReceivedEventArgs args)
         {
-            Content content = args.Call.Content;
-            switch (content)
+            switch (args.Call.Content)
             {
                 case Content.CcData:
                     if (args.Call.Type == Type.CtRequest)
                     {
-                        Synchronicity syncFlag = args.Call.Synchronicity;
-                        switch (syncFlag)
+                        switch (args.Call.Synchronicity)
                         {
                             case Synchronicity.CsOneWayAsynchronousCall:
                                 ProcessPostedDataMessage(args.Call.ServerName, args.Call.ChannelName, ((DataMessage)args.Call.Message).Data);
@@ -424,8 +422,7 @@ namespace CyvaVio.EikonBus.Client
 
         private void ProcessControlMessage(Pipe pipe, ControlMessage message)
         {
-            ControlMessageType messageType = message.MessageType;
-            switch (messageType)
+            switch (message.MessageType)
             {
                 case ControlMessageType.CmtGetGatewayIdResponse:
                     lock (idWaitLock)
