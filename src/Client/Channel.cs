@@ -73,7 +73,7 @@ namespace CyvaVio.EikonBus.Client
         /// <summary>
         /// Returns true if the requested server is available.
         /// </summary>
-        public Boolean IsServerAvailable { get { return WaitForServerAvailability(0); } }
+        public Boolean IsServerAvailable { get { return WaitForServerAvailability(WaitNamedPipeWrapper.NmpWaitUseDefaultWait); } }
         /// <summary>
         /// An Id unique to this process.
         /// </summary>
@@ -117,7 +117,7 @@ namespace CyvaVio.EikonBus.Client
         /// </summary>
         public Boolean WaitForServerAvailability()
         {
-            return WaitForServerAvailability(uint.MaxValue);
+            return WaitForServerAvailability(WaitNamedPipeWrapper.NmpWaitWaitForever);
         }
         /// <summary>
         /// Wait up to the given timeout for the remote server to become available.
