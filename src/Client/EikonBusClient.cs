@@ -1,6 +1,4 @@
 using System;
-using CyvaVio.EikonBus.Tools;
-using CyvaVio.EikonBus.Transport;
 using System.Windows.Threading;
 
 namespace CyvaVio.EikonBus.Client

@@ -1,9 +1,3 @@
-using System;
-
-using CyvaVio.EikonBus.Client;
-using CyvaVio.EikonBus.Messages;
-using CyvaVio.EikonBus.Transport;
-
 namespace CyvaVio.EikonBus.Client
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using CyvaVio.EikonBus.Messages;
-
 namespace CyvaVio.EikonBus.Messages
 {
     internal enum ControlMessageType

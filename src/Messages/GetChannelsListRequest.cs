@@ -1,6 +1,5 @@
 namespace CyvaVio.EikonBus.Messages
 {
-    using CyvaVio.EikonBus.Tools;
 
     internal class GetChannelsListRequest : ControlMessage
     {

@@ -2,7 +2,6 @@ namespace CyvaVio.EikonBus.Messages
 {
     using System;
     using System.IO;
-    using CyvaVio.EikonBus.Tools;
 
     internal class GetGatewayIdResponse : ControlMessage
     {

@@ -1,7 +1,3 @@
-using System.IO.Pipes;
-using System.Security.Principal;
-using CyvaVio.EikonBus.Messages;
-
 namespace CyvaVio.EikonBus.Transport
 {
     /// <summary>

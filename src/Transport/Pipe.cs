@@ -15,7 +15,6 @@ namespace CyvaVio.EikonBus.Transport
     using System.IO.Pipes;
     using System.Security.Principal;
     using System.Threading;
-    using Microsoft.Win32.SafeHandles;
     using Tools;
 
     #endregion

@@ -1,5 +1,3 @@
-using System;
-
 namespace CyvaVio.EikonBus.Transport
 {
     internal enum Type

@@ -1,5 +1,3 @@
-using CyvaVio.EikonBus.Transport;
-
 namespace CyvaVio.EikonBus.Transport
 {
     internal enum Synchronicity
