@@ -10,7 +10,6 @@ namespace CyvaVio.EikonBus.Messages
         protected ControlMessage(ControlMessageType type)
         {
             this.Content = Content.CcControl;
-            this.MessageType = ControlMessageType.CmtUnknown;
             this.EventHandle = IntPtr.Zero;
             this.MessageType = type;
         }
