@@ -1,6 +1,5 @@
 namespace CyvaVio.EikonBus.Messages
 {
-
     internal class GetChannelsListRequest : ControlMessage
     {
         public GetChannelsListRequest()

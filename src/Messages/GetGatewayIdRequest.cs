@@ -1,6 +1,5 @@
 namespace CyvaVio.EikonBus.Messages
 {
-
     internal class GetGatewayIdRequest : ControlMessage
     {
         public GetGatewayIdRequest()
