@@ -185,10 +185,10 @@ namespace CyvaVio.EikonBus.Server
 
                 var ps = new PipeSecurity();
                 var wi = WindowsIdentity.GetCurrent();
-                ps.AddAccessRule(new PipeAccessRule(wi.User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                 if (wi != null)
                 {
+                    ps.AddAccessRule(new PipeAccessRule(wi.User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     if (wi.Owner != null)
                     {
                         ps.AddAccessRule(new PipeAccessRule(wi.Owner, PipeAccessRights.FullControl, AccessControlType.Allow));
